@@ -76,7 +76,7 @@ namespace DatabaseWrapper
                         {
                             string parameterName = "@p" + parameterIndex++;
                             sqlCommand.CommandText += parameterName + ", ";
-                            sqlCommand.Parameters.AddWithValue(parameterName, Convert.ToString(item.Value));
+                            sqlCommand.Parameters.AddWithValue(parameterName, item.Value ?? DBNull.Value);
                         }
 
                         if (sqlCommand.CommandText.EndsWith(", ")) {
